@@ -39,7 +39,7 @@ namespace TalteVik.Client
         int _linePort = 0;
 
         // server address: env override first, otherwise the fixed official host.
-        static string ServerUrl
+        internal static string ServerUrl
         {
             get
             {
@@ -102,6 +102,8 @@ namespace TalteVik.Client
             {
                 string last = Store.LoadLast();
                 if (last.Contains("|")) _user.Text = last.Split('|')[0];
+                var cred = Store.LoadCredentials();
+                if (cred.Item1.Length > 0) { _user.Text = cred.Item1; _pass.Text = cred.Item2; }
                 SetStatus(I18n.T("desk.needLogin"), false);
             }
         }
@@ -362,6 +364,7 @@ namespace TalteVik.Client
                 BuildNotices();
                 BuildFooter();
                 BuildTrayMenuText();
+                LoadLines();
                 // Login state is read from the stored token, because the old account box is gone.
                 string token = Store.LoadToken();
                 bool logged = !string.IsNullOrEmpty(token);
@@ -986,7 +989,7 @@ namespace TalteVik.Client
         }
 
         // JSON-string escape: account/password must keep exact chars.
-        static string Q(string s)
+        internal static string Q(string s)
         {
             if (s == null) s = "";
             var sb = new StringBuilder("\"");
