@@ -174,6 +174,8 @@ namespace TalteVik.Client
             hide.Click += (s, e) => HideToTray();
             var priv = new Label { Text = I18n.T("desk.privacy"), AutoSize = true, Location = new Point(26, 96), Font = new Font(Font.FontFamily, 8.5F), ForeColor = Color.FromArgb(44, 130, 96) };
             _accountBox.Controls.AddRange(new Control[] { _acctName, _acctDays, priv, _connBtn, _connState, logout, hide });
+            // The tip's box reaches under the buttons below it; it stays behind them so they can be clicked.
+            _scopeTip.SendToBack();
             Controls.Add(_accountBox);
         }
 
@@ -677,7 +679,7 @@ namespace TalteVik.Client
 
         void BuildInvite()
         {
-            var box = new GroupBox { Text = I18n.T("desk.myInvites"), Location = new Point(24, 372), Size = new Size(512, 96), ForeColor = Color.FromArgb(64, 72, 84) };
+            var box = new GroupBox { Text = I18n.T("desk.myInvites"), Location = new Point(24, 488), Size = new Size(512, 96), ForeColor = Color.FromArgb(64, 72, 84) };
             var btnCreate = MakeButton(I18n.T("desk.createInvite"), 16, 26, 130);
             btnCreate.Click += (s, e) => DoCreateInvite();
             var btnList = MakeButton(I18n.T("desk.viewInvites"), 156, 26, 130);
@@ -690,7 +692,7 @@ namespace TalteVik.Client
 
         void BuildNotices()
         {
-            var box = new GroupBox { Text = I18n.T("desk.notices"), Location = new Point(24, 480), Size = new Size(512, 90), ForeColor = Color.FromArgb(64, 72, 84) };
+            var box = new GroupBox { Text = I18n.T("desk.notices"), Location = new Point(24, 596), Size = new Size(512, 90), ForeColor = Color.FromArgb(64, 72, 84) };
             _notice.Location = new Point(16, 24); _notice.Size = new Size(460, 20); _notice.AutoEllipsis = true; _notice.Text = I18n.T("desk.noNews");
             var btnRefresh = MakeButton(I18n.T("desk.checkUpdate"), 16, 50, 130);
             btnRefresh.Click += (s, e) => DoCheckNotices();
@@ -702,7 +704,7 @@ namespace TalteVik.Client
 
         void BuildFooter()
         {
-            _log.Location = new Point(26, 578); _log.Size = new Size(508, 22); _log.BorderStyle = BorderStyle.None; _log.BackColor = BackColor; _log.ForeColor = Color.FromArgb(140, 148, 160); _log.Font = new Font(Font.FontFamily, 8F); _log.ReadOnly = true; _log.TabStop = false;
+            _log.Location = new Point(26, 694); _log.Size = new Size(508, 22); _log.BorderStyle = BorderStyle.None; _log.BackColor = BackColor; _log.ForeColor = Color.FromArgb(140, 148, 160); _log.Font = new Font(Font.FontFamily, 8F); _log.ReadOnly = true; _log.TabStop = false;
             Controls.Add(_log);
             _log.Text = I18n.T("desk.serverLabel") + ServerUrl;
         }

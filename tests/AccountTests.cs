@@ -44,6 +44,7 @@ namespace TalteVik.Tests
             Assert.Equal("Signed in · 3 days left", Status(f));
             Assert.Equal(name, Ui.Get<Label>(f, "_acctName").Text);
             Assert.True(Ui.Get<GroupBox>(f, "_accountBox").Visible);
+            Ui.AllButtonsUncovered(f);
         }
 
         [Fact]

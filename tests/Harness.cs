@@ -163,6 +163,22 @@ namespace TalteVik.Tests
             }
         }
 
+        // Every shown button can be clicked in its middle: no shown sibling in front of it, at any
+        // level, covers that point.
+        public static void AllButtonsUncovered(Control root)
+        {
+            foreach (Control b in All(root).Where(c => c is Button && c.Visible))
+            {
+                var middle = new System.Drawing.Point(b.Width / 2, b.Height / 2);
+                for (Control c = b; c.Parent != null; c = c.Parent)
+                {
+                    middle.Offset(c.Location);
+                    for (int i = 0; i < c.Parent.Controls.GetChildIndex(c); i++)
+                        Assert.False(c.Parent.Controls[i].Visible && c.Parent.Controls[i].Bounds.Contains(middle), b.Text + " is covered");
+                }
+            }
+        }
+
         public static void Click(Control root, string key)
         {
             All(root).OfType<Button>().First(b => b.Text == I18n.T(key)).PerformClick();
