@@ -31,8 +31,7 @@ namespace TalteVik.Client {
     /// <summary>ProxyServer while ProxyEnable is 1, else "".</summary>
     public static string ReadCurrent() {
       using (RegistryKey k = Registry.CurrentUser.OpenSubKey(KeyPath)) {
-        if (k == null || !(k.GetValue("ProxyEnable") is int) || (int)k.GetValue("ProxyEnable") != 1)
-          return "";
+        if (k == null || !1.Equals(k.GetValue("ProxyEnable"))) return "";
         return k.GetValue("ProxyServer") as string ?? "";
       }
     }

@@ -42,6 +42,14 @@ namespace TalteVik.Stubs
             }
         }
 
+        // "host:port" into its host and port; the last colon counts.
+        public static string SplitHostPort(string hostPort, out int port)
+        {
+            int colon = hostPort.LastIndexOf(':');
+            port = int.Parse(hostPort.Substring(colon + 1));
+            return hostPort.Substring(0, colon);
+        }
+
         public static void Write(Stream s, params byte[] bytes)
         {
             s.Write(bytes, 0, bytes.Length);

@@ -39,10 +39,9 @@ namespace TalteVik.Stubs
                     case "-disable-proxy-on-exit": clearProxy = true; break;
                 }
             }
-            _socksPort = int.Parse(_socksHost.Substring(_socksHost.LastIndexOf(':') + 1));
-            _socksHost = _socksHost.Substring(0, _socksHost.LastIndexOf(':'));
-            int colon = listen.LastIndexOf(':');
-            Net.Serve(new TcpListener(IPAddress.Parse(listen.Substring(0, colon)), int.Parse(listen.Substring(colon + 1))), Handle);
+            _socksHost = Net.SplitHostPort(_socksHost, out _socksPort);
+            int port;
+            Net.Serve(new TcpListener(IPAddress.Parse(Net.SplitHostPort(listen, out port)), port), Handle);
             while (parent == 0 || Alive(parent)) Thread.Sleep(500);
             if (clearProxy) SysProxy.Disable();
         }
@@ -66,8 +65,8 @@ namespace TalteVik.Stubs
             {
                 if (request[0] == "CONNECT")
                 {
-                    int colon = request[1].LastIndexOf(':');
-                    upstream = Socks(request[1].Substring(0, colon), int.Parse(request[1].Substring(colon + 1)));
+                    int port;
+                    upstream = Socks(Net.SplitHostPort(request[1], out port), port);
                     Send(s, "HTTP/1.1 200 Connection established\r\n\r\n");
                 }
                 else
