@@ -70,10 +70,10 @@ namespace TalteVik.Client
             BuildTray();
 
             // closing the window parks the app in the tray; the client keeps
-            // running. Real exit is only via the tray menu.
+            // running. Real exit is via the tray menu, or a Windows logoff or shutdown.
             FormClosing += (s, e) =>
             {
-                if (!_reallyExit && _tray != null)
+                if (!_reallyExit && _tray != null && e.CloseReason != CloseReason.WindowsShutDown)
                 {
                     e.Cancel = true;
                     HideToTray();
@@ -91,7 +91,6 @@ namespace TalteVik.Client
             AppDomain.CurrentDomain.UnhandledException += (s, e) => { try { SysProxy.Disable(); } catch { } };
             Application.ThreadException += (s, e) => { try { SysProxy.Disable(); } catch { } };
 
-            LoadLines();
             string tok = Store.LoadToken();
             if (!string.IsNullOrEmpty(tok))
             {
@@ -106,6 +105,8 @@ namespace TalteVik.Client
                 if (cred.Item1.Length > 0) { _user.Text = cred.Item1; _pass.Text = cred.Item2; }
                 SetStatus(I18n.T("desk.needLogin"), false);
             }
+            // The plan decides the line list, so it is asked for once the token is in place.
+            LoadLines();
         }
 
         void BuildHeader()
@@ -251,6 +252,9 @@ namespace TalteVik.Client
                     "-listen 127.0.0.1:{0} -socks {1}:{2} -user \"{3}\" -pass \"{4}\" -parent-pid {5} -disable-proxy-on-exit",
                     ProxyPort, ActiveHost, ActivePort, EscapeArg(user), EscapeArg(pass), Process.GetCurrentProcess().Id);
                 _bridge.Start();
+                // The redirected output is read and dropped, so a full pipe cannot stall the bridge.
+                _bridge.BeginOutputReadLine();
+                _bridge.BeginErrorReadLine();
                 _bridge.EnableRaisingEvents = true;
                 // Exited is raised on a worker thread, so the UI is touched only through
                 // BeginInvoke. IsHandleCreated is checked first because BeginInvoke cannot run
@@ -261,9 +265,11 @@ namespace TalteVik.Client
                     {
                         BeginInvoke((Action)(() =>
                         {
+                            // A bridge ended by StopConnect finds _on cleared and changes nothing.
                             // StopConnect resets the button text, so the dead-bridge state is set
                             // afterwards to stay visible.
-                            if (_on) StopConnect();
+                            if (!_on) return;
+                            StopConnect();
                             SetConnState(I18n.T("desk.proxyDead"), false);
                         }));
                     }
@@ -336,7 +342,7 @@ namespace TalteVik.Client
             // Disabling the proxy must not be skipped even if the bridge kill below fails. Each
             // step is wrapped on its own for that reason.
             try { SysProxy.Disable(); } catch { }
-            if (_bridge != null) { try { if (!_bridge.HasExited) _bridge.Kill(); } catch { } _bridge = null; }
+            if (_bridge != null) { try { if (!_bridge.HasExited) _bridge.Kill(); } catch { } _bridge.Dispose(); _bridge = null; }
             if (_connBtn != null) { _connBtn.Text = I18n.T("desk.connect"); _connBtn.BackColor = Color.FromArgb(26, 122, 255); }
             SetConnState(I18n.T("desk.notConnected"), false);
         }
@@ -344,8 +350,8 @@ namespace TalteVik.Client
         /// <summary>
         /// Every control is rebuilt with texts in the new language. The tray icon and its menu
         /// survive Controls.Clear, so only their texts are updated. The fields nulled here are
-        /// recreated by the Build methods. The bridge and system proxy are left running; wasOn only
-        /// restores the button look.
+        /// recreated by the Build methods. The bridge and system proxy are left running; wasOn
+        /// restores the button look and the connected state.
         /// </summary>
         void RebuildForLanguage()
         {
@@ -376,6 +382,7 @@ namespace TalteVik.Client
                 {
                     _connBtn.Text = I18n.T("desk.disconnect");
                     _connBtn.BackColor = Color.FromArgb(214, 69, 69);
+                    SetConnState(I18n.T("desk.connected"), true);
                 }
             }
             finally { ResumeLayout(true); }
@@ -856,6 +863,7 @@ namespace TalteVik.Client
                 Store.SaveCredentials(u, pw);
                 _pass.Text = "";
                 ApplyAccount(Obj(d, "account"));
+                LoadLines();
                 Log(I18n.T("desk.loggedIn"));
                 DoCheckNotices(true);
             }
@@ -876,6 +884,7 @@ namespace TalteVik.Client
                 if (!string.IsNullOrEmpty(tok)) { _api.Token = tok; Store.SaveToken(tok); }
                 Store.SaveCredentials(u, pw);
                 ApplyAccount(Obj(d, "account"));
+                LoadLines();
                 SetStatus(I18n.T("desk.regOk", Str(d, "trial_days")), true);
                 Log("registered, invite reward: " + Str(d, "reward_granted_to_inviter"));
                 DoCheckNotices(true);

@@ -65,8 +65,14 @@ namespace TalteVik.Client {
       // This must be set before GetRequestStream, and it counts UTF-8 bytes rather than chars, so
       // "中" counts as 3.
       r.ContentLength = bytes.Length;
-      using (var s = r.GetRequestStream())
-        s.Write(bytes, 0, bytes.Length);
+      // A POST connects here, so a server that cannot be reached becomes "network" here, as in
+      // Read.
+      try {
+        using (var s = r.GetRequestStream())
+          s.Write(bytes, 0, bytes.Length);
+      } catch (System.Net.WebException) {
+        throw new ApiError("network", "连不上服务器");
+      }
       return Read(r);
     }
 
@@ -172,7 +178,7 @@ namespace TalteVik.Client {
         Skip(s, ref i);
         string key = ParseString(s, ref i);
         Skip(s, ref i);
-        if (s[i] != ':') throw new FormatException("缺少冒号");
+        if (i >= s.Length || s[i] != ':') throw new FormatException("缺少冒号");
         i++;
         // A repeated key overwrites the earlier value.
         d[key] = ParseValue(s, ref i);
@@ -200,13 +206,14 @@ namespace TalteVik.Client {
 
     static string ParseString(string s, ref int i) {
       Skip(s, ref i);
-      if (s[i] != '"') throw new FormatException("缺少引号");
+      if (i >= s.Length || s[i] != '"') throw new FormatException("缺少引号");
       i++;
       var sb = new System.Text.StringBuilder();
       while (i < s.Length) {
         char c = s[i++];
         if (c == '"') return sb.ToString();
         if (c == '\\') {
+          if (i >= s.Length) break;
           char e = s[i++];
           switch (e) {
             case 'n': sb.Append('\n'); break;
@@ -217,6 +224,7 @@ namespace TalteVik.Client {
             case 'u':
               // Exactly four hex digits make one UTF-16 unit; a surrogate pair arrives as two
               // escapes and is appended as two chars.
+              if (i + 4 > s.Length) throw new FormatException("字符串未闭合");
               sb.Append((char)Convert.ToInt32(s.Substring(i, 4), 16));
               i += 4;
               break;

@@ -45,6 +45,12 @@ namespace TalteVik.Tests
             Assert.Equal(name, Ui.Get<Label>(f, "_acctName").Text);
             Assert.True(Ui.Get<GroupBox>(f, "_accountBox").Visible);
             Ui.AllButtonsUncovered(f);
+
+            // A server that cannot be reached is a failed sign-in, not an error.
+            System.Environment.SetEnvironmentVariable("TALTEVIK_SERVER", "http://127.0.0.1:1");
+            f = Open();
+            Fill(f, "desk.login", name, "right");
+            Assert.Equal("Sign-in failed: 连不上服务器", Status(f));
         }
 
         [Fact]

@@ -32,8 +32,8 @@ namespace TalteVik.Tests
             Assert.Equal(Endpoint, SysProxy.ReadCurrent());
             var web = new WebClient { Proxy = new WebProxy("http://" + Endpoint) };
             Assert.Equal("127.0.0.1", web.DownloadString("http://ip-api.com/line?fields=query"));
-            Process bridge = Ui.Get<Process>(f, "_bridge");
-            Assert.Contains("-socks 127.0.0.1:18643 ", bridge.StartInfo.Arguments);
+            Assert.Contains("-socks 127.0.0.1:18643 ", Ui.Get<Process>(f, "_bridge").StartInfo.Arguments);
+            Process bridge = Process.GetProcessById(Ui.Get<Process>(f, "_bridge").Id);
 
             Ui.Run(() => Ui.Click(f, "desk.disconnect"));
             Assert.Equal("", SysProxy.ReadCurrent());
@@ -42,6 +42,9 @@ namespace TalteVik.Tests
             Ui.Get<ComboBox>(f, "_lineBox").SelectedIndex = 1;
             Connect(f);
             Assert.Contains("-socks 127.0.0.1:18644 ", Ui.Get<Process>(f, "_bridge").StartInfo.Arguments);
+            // A language switch keeps the connection and shows it.
+            Ui.Run(() => Ui.Get<ComboBox>(f, "_langBox").SelectedIndex = 1);
+            Assert.Equal("已连接 · 系统代理已开启", Ui.Get<Label>(f, "_connState").Text);
             Assert.Equal("", Exit(f));
         }
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using TalteVik.Client;
 using Xunit;
@@ -84,6 +85,15 @@ namespace TalteVik.Tests
             Assert.Equal("127.0.0.1:10801", SysProxy.ReadCurrent());
             Assert.Equal("", Exit(f));
             Assert.True(f.IsDisposed);
+
+            // A Windows logoff or shutdown is not held back by the tray and turns the proxy off.
+            f = Open();
+            Ui.Run(() => Ui.Click(f, "desk.connect"), () => Ui.Get<bool>(f, "_on"));
+            var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { shutdown });
+            Assert.False(shutdown.Cancel);
+            Assert.Equal("", SysProxy.ReadCurrent());
+            f.Dispose();
         }
 
         static int SelfTest(string server, params string[] expected)
