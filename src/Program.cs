@@ -258,8 +258,8 @@ namespace TalteVik.Client {
         return d;
       }
     }
-    static string File0 { get { return System.IO.Path.Combine(Dir, "window.txt"); } }
-    static string File1 { get { return System.IO.Path.Combine(Dir, "state.txt"); } }
+    static string TokenFile { get { return System.IO.Path.Combine(Dir, "window.txt"); } }
+    static string LastFile { get { return System.IO.Path.Combine(Dir, "state.txt"); } }
 
     public static void SaveToken(string token) {
       // An empty token writes nothing, so an earlier token file stays in place; ClearToken is what
@@ -268,7 +268,7 @@ namespace TalteVik.Client {
       var data = System.Text.Encoding.UTF8.GetBytes(token);
       var cipher = System.Security.Cryptography.ProtectedData.Protect(
         data, Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-      System.IO.File.WriteAllBytes(File0, cipher);
+      System.IO.File.WriteAllBytes(TokenFile, cipher);
     }
 
     /// <summary>
@@ -276,8 +276,8 @@ namespace TalteVik.Client {
     /// </summary>
     public static string LoadToken() {
       try {
-        if (!System.IO.File.Exists(File0)) return "";
-        byte[] cipher = System.IO.File.ReadAllBytes(File0);
+        if (!System.IO.File.Exists(TokenFile)) return "";
+        byte[] cipher = System.IO.File.ReadAllBytes(TokenFile);
         var data = System.Security.Cryptography.ProtectedData.Unprotect(
           cipher, Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
         return System.Text.Encoding.UTF8.GetString(data);
@@ -297,13 +297,13 @@ namespace TalteVik.Client {
     }
 
     public static void ClearToken() {
-      try { if (System.IO.File.Exists(File0)) System.IO.File.Delete(File0); } catch { }
+      try { if (System.IO.File.Exists(TokenFile)) System.IO.File.Delete(TokenFile); } catch { }
     }
 
     public static void SaveLast(string username, string expiresAt) {
       try {
         // Stored as plain "name|expires" text, without encryption.
-        System.IO.File.WriteAllText(File1,
+        System.IO.File.WriteAllText(LastFile,
           (username ?? "") + "|" + (expiresAt ?? ""),
           System.Text.Encoding.UTF8);
       } catch { }
@@ -342,9 +342,9 @@ namespace TalteVik.Client {
 
     public static string LoadLast() {
       try {
-        return System.IO.File.Exists(File1)
+        return System.IO.File.Exists(LastFile)
           ? System.IO.File.ReadAllText(
-              File1,
+              LastFile,
               System.Text.Encoding.UTF8)
           : "";
       } catch { return ""; }
