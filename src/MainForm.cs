@@ -855,7 +855,7 @@ namespace TalteVik.Client
             {
                 // The body is built from the raw text box values. u is trimmed only for local
                 // storage.
-                string body = "{\"username\":" + Q(_user.Text) + ",\"password\":" + Q(_pass.Text) + "}";
+                string body = "{\"username\":" + JsonQuote(_user.Text) + ",\"password\":" + JsonQuote(_pass.Text) + "}";
                 string u = _user.Text.Trim(), pw = _pass.Text;
                 var d = _api.Post("/api/login", body);
                 _api.Token = Str(d, "token");
@@ -876,7 +876,7 @@ namespace TalteVik.Client
             try
             {
                 string did = DeviceId();
-                string body = "{\"username\":" + Q(_user.Text) + ",\"password\":" + Q(_pass.Text) + ",\"invite_code\":" + Q(_invite.Text) + ",\"device_id\":" + Q(did) + "}";
+                string body = "{\"username\":" + JsonQuote(_user.Text) + ",\"password\":" + JsonQuote(_pass.Text) + ",\"invite_code\":" + JsonQuote(_invite.Text) + ",\"device_id\":" + JsonQuote(did) + "}";
                 string u = _user.Text.Trim(), pw = _pass.Text;
                 var d = _api.Post("/api/register", body);
                 string tok = Str(d, "token");
@@ -1000,7 +1000,7 @@ namespace TalteVik.Client
         }
 
         // JSON-string escape: account/password must keep exact chars.
-        internal static string Q(string s)
+        internal static string JsonQuote(string s)
         {
             if (s == null) s = "";
             var sb = new StringBuilder("\"");

@@ -38,7 +38,7 @@ namespace TalteVik.Client
             }
             try
             {
-                var d = _api.Post("/api/tickets", "{\"body\":" + MainForm.Q(question) + "}");
+                var d = _api.Post("/api/tickets", "{\"body\":" + MainForm.JsonQuote(question) + "}");
                 object id;
                 d.TryGetValue("id", out id);
                 TicketSubmitted = true;
