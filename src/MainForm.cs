@@ -667,20 +667,19 @@ namespace TalteVik.Client
 
         void BuildTray()
         {
-            var menu = new ContextMenuStrip();
-            _trayMenu = menu;
-            menu.Items.Add(I18n.T("desk.showWindow"), null, (s, e) => { Show(); WindowState = FormWindowState.Normal; Activate(); });
-            menu.Items.Add(I18n.T("desk.hideWindow"), null, (s, e) => Hide());
-            menu.Items.Add(new ToolStripSeparator());
+            _trayMenu = new ContextMenuStrip();
+            _trayMenu.Items.Add(I18n.T("desk.showWindow"), null, (s, e) => { Show(); WindowState = FormWindowState.Normal; Activate(); });
+            _trayMenu.Items.Add(I18n.T("desk.hideWindow"), null, (s, e) => Hide());
+            _trayMenu.Items.Add(new ToolStripSeparator());
             // _reallyExit must be set before Close, or FormClosing would cancel and hide to the
             // tray again.
-            menu.Items.Add(I18n.T("desk.exit"), null, (s, e) =>
+            _trayMenu.Items.Add(I18n.T("desk.exit"), null, (s, e) =>
             {
                 try { StopConnect(); } catch { }
                 _reallyExit = true;
                 Close();
             });
-            _tray = new NotifyIcon { Icon = AppIcon.Create(), Text = I18n.T("desk.brand"), Visible = true, ContextMenuStrip = menu };
+            _tray = new NotifyIcon { Icon = AppIcon.Create(), Text = I18n.T("desk.brand"), Visible = true, ContextMenuStrip = _trayMenu };
             _tray.DoubleClick += (s, e) => { Show(); WindowState = FormWindowState.Normal; Activate(); };
         }
 
@@ -875,8 +874,7 @@ namespace TalteVik.Client
         {
             try
             {
-                string did = DeviceId();
-                string body = "{\"username\":" + JsonQuote(_user.Text) + ",\"password\":" + JsonQuote(_pass.Text) + ",\"invite_code\":" + JsonQuote(_invite.Text) + ",\"device_id\":" + JsonQuote(did) + "}";
+                string body = "{\"username\":" + JsonQuote(_user.Text) + ",\"password\":" + JsonQuote(_pass.Text) + ",\"invite_code\":" + JsonQuote(_invite.Text) + ",\"device_id\":" + JsonQuote(DeviceId()) + "}";
                 string u = _user.Text.Trim(), pw = _pass.Text;
                 var d = _api.Post("/api/register", body);
                 string tok = Str(d, "token");
