@@ -32,8 +32,10 @@ namespace TalteVik.Tests
             Assert.Equal(Endpoint, SysProxy.ReadCurrent());
             var web = new WebClient { Proxy = new WebProxy("http://" + Endpoint) };
             Assert.Equal("127.0.0.1", web.DownloadString("http://ip-api.com/line?fields=query"));
-            Assert.Contains("-socks 127.0.0.1:18643 ", Ui.Get<Process>(f, "_bridge").StartInfo.Arguments);
-            Process bridge = Process.GetProcessById(Ui.Get<Process>(f, "_bridge").Id);
+            Process bridge = Ui.Get<Process>(f, "_bridge");
+            Assert.Contains("-socks 127.0.0.1:18643 ", bridge.StartInfo.Arguments);
+            // The client disposes its own handle on disconnect, so the wait below uses another.
+            bridge = Process.GetProcessById(bridge.Id);
 
             Ui.Run(() => Ui.Click(f, "desk.disconnect"));
             Assert.Equal("", SysProxy.ReadCurrent());
